@@ -160,7 +160,7 @@ namespace Melbera
                 // The model download can take a long time; run it off the UI thread.
                 await Task.Run(() =>
                 {
-                    using (var p = Process.Start(new ProcessStartInfo("ollama", "pull hf.co/ramtinasadi/Quantfinlab-Qwen3.5-2B-Financial-Analysis-GGUF:Q4_K_M")
+                    using (var p = Process.Start(new ProcessStartInfo("ollama", "pull " + Analysis.Model)
                     {
                         UseShellExecute = false,
                         CreateNoWindow = true
