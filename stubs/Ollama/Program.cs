@@ -21,20 +21,12 @@ namespace OllamaStandIn
         /// <summary>
         /// The held names live in OLLAMA_MODELS, as Ollama's models do, else in ~/.ollama.
         /// </summary>
-        static string Store
-        {
-            get
-            {
-                var dir = Environment.GetEnvironmentVariable("OLLAMA_MODELS");
-                if (string.IsNullOrEmpty(dir)) dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ollama");
-                Directory.CreateDirectory(dir); return Path.Combine(dir, "held.txt");
-            }
-        }
+        static readonly string Store = Path.Combine(Environment.GetEnvironmentVariable("OLLAMA_MODELS") is string dir && dir != "" ? dir : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ollama"), "held.txt");
         static bool Held(string model) { return File.Exists(Store) && File.ReadAllLines(Store).Contains(model); }
 
         public static int Main(string[] args)
         {
-            if (args.Length == 2 && args[0] == "pull") { if (!Held(args[1])) File.AppendAllText(Store, args[1] + "\n"); Console.WriteLine("success"); return 0; }
+            if (args.Length == 2 && args[0] == "pull") { if (!Held(args[1])) { Directory.CreateDirectory(Path.GetDirectoryName(Store)); File.AppendAllText(Store, args[1] + "\n"); } Console.WriteLine("success"); return 0; }
             if (args.Length != 1 || args[0] != "serve") { Console.Error.WriteLine("usage: Ollama pull NAME | Ollama serve"); return 2; }
             var listener = new HttpListener(); listener.Prefixes.Add("http://127.0.0.1:11434/"); listener.Start();
             Console.WriteLine("Ollama stand-in listening on 127.0.0.1:11434");
