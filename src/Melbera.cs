@@ -147,15 +147,15 @@ namespace Melbera
                 if (!response.IsSuccessStatusCode) throw new IOException("Ollama вернула " + (int)response.StatusCode + ". Проверьте версию Ollama и свободную память.");
                 var parsed = Json.Deserialize<ChatResponse>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
                 if (parsed.message == null || string.IsNullOrWhiteSpace(parsed.message.content)) throw new IOException("Получен пустой ответ модели.");
-                var part = Json.Deserialize<Dictionary<string,string>>(parsed.message.content);
-                if (part == null || fields.Any(k=>!part.ContainsKey(k) || string.IsNullOrWhiteSpace(part[k]))) throw new IOException("Модель не завершила разбор. Повторите более короткий вопрос.");
+                var reply = Json.Deserialize<Dictionary<string,string>>(parsed.message.content);
+                if (reply == null || fields.Any(k=>!reply.ContainsKey(k) || string.IsNullOrWhiteSpace(reply[k]))) throw new IOException("Модель не завершила разбор. Повторите более короткий вопрос.");
                 // Titles line up with fields by position. The sixth title is used only in pro
                 // mode.
-                var t=new[]{"Ответ","Основной сценарий","Основание","Подтверждение","Условие отмены","Альтернатива"};
+                var titles=new[]{"Ответ","Основной сценарий","Основание","Подтверждение","Условие отмены","Альтернатива"};
                 var verified=ctx.RangeTest();
                 // The range-test result comes from the candles, not the model, and is put before
                 // the model's fields.
-                return (verified==null?"":"Проверка диапазона по свечам · "+verified+"\n\n")+string.Join("\n\n", fields.Select((k,i)=>t[i]+" · "+part[k].Trim()));
+                return (verified==null?"":"Проверка диапазона по свечам · "+verified+"\n\n")+string.Join("\n\n", fields.Select((k,i)=>titles[i]+" · "+reply[k].Trim()));
             }
         }
         /// <summary>
