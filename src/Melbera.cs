@@ -110,7 +110,7 @@ namespace Melbera
                 // "time" also matches time_utc, date or datetime. The first matching column wins.
                 var names = p.ReadFields().Select(x => x.Trim().ToLowerInvariant()).ToList(); Func<string,int> col = k => names.FindIndex(s => s == k || (k == "time" && (s == "time_utc" || s == "date" || s == "datetime")));
                 // Volume is the sixth entry and may be -1 when absent.
-                var required = new[] { "time", "open", "high", "low", "close", "volume" }.Select(col).ToArray(); if (required.Take(5).Any(i => i < 0)) throw new InvalidDataException("Нужны колонки time, open, high, low, close. Volume необязателен.");
+                var columns = new[] { "time", "open", "high", "low", "close", "volume" }.Select(col).ToArray(); if (columns.Take(5).Any(i => i < 0)) throw new InvalidDataException("Нужны колонки time, open, high, low, close. Volume необязателен.");
                 // Semicolon files may use comma decimals, so commas become dots. Comma files must
                 // use dot decimals. Unparsable numbers throw FormatException.
                 Func<string,double> number = s => double.Parse(sep == ";" ? s.Replace(',', '.') : s, NumberStyles.Float, CultureInfo.InvariantCulture);
@@ -118,8 +118,8 @@ namespace Melbera
                 while (!p.EndOfData)
                 {
                     // Rejects rows too short to reach the highest referenced column.
-                    var f = p.ReadFields(); if (f.Length <= required.Max()) throw new InvalidDataException("Неполная строка CSV.");
-                    rows.Add(new Bar { t = f[required[0]], o = number(f[required[1]]), h = number(f[required[2]]), l = number(f[required[3]]), c = number(f[required[4]]), v = required[5] >= 0 && !string.IsNullOrWhiteSpace(f[required[5]]) ? number(f[required[5]]) : (double?)null });
+                    var f = p.ReadFields(); if (f.Length <= columns.Max()) throw new InvalidDataException("Неполная строка CSV.");
+                    rows.Add(new Bar { t = f[columns[0]], o = number(f[columns[1]]), h = number(f[columns[2]]), l = number(f[columns[3]]), c = number(f[columns[4]]), v = columns[5] >= 0 && !string.IsNullOrWhiteSpace(f[columns[5]]) ? number(f[columns[5]]) : (double?)null });
                     if (rows.Count > 10000) throw new InvalidDataException("Выберите период до 10 000 свечей.");
                 }
                 if (rows.Count == 0) throw new InvalidDataException("В файле нет свечей.");
